@@ -63,7 +63,7 @@ public partial class MainWindow : Window {
     Width = Math.Min (Width, SystemParameters.WorkArea.Width);
     Height = Math.Min (Height, SystemParameters.WorkArea.Height);
     try { preferences = LocalPreferences.Load (root); }
-    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) {
+    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException) {
       StatusText.Text = ex.Message;
     }
     ServerBox.Text = preferences.Endpoint;
