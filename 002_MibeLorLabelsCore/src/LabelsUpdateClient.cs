@@ -23,7 +23,7 @@ public sealed class UpdatePromptSession
 
 public sealed class LabelsUpdateClient : IDisposable
 {
-    public static readonly Uri DefaultManifest = new("https://api.tienda.example/etiquetas/version.json");
+    static readonly Uri DefaultManifest = new("https://api.tienda.example/etiquetas/version.json");
     readonly HttpClient http;
     readonly Uri manifest;
 
@@ -41,7 +41,7 @@ public sealed class LabelsUpdateClient : IDisposable
     {
         try
         {
-            var wire = await http.GetFromJsonAsync<WireManifest>(manifest, new JsonSerializerOptions(JsonSerializerDefaults.Web), ct);
+            var wire = await http.GetFromJsonAsync<WireManifest>(manifest, JsonSerializerOptions.Web, ct);
             return SemanticVersion.TryParse(wire?.Version, out var version) && version.CompareTo(current) > 0 &&
                 Uri.TryCreate(wire!.DownloadUrl, UriKind.Absolute, out var url) ? new UpdateManifest(version, url) : null;
         }
