@@ -17,7 +17,7 @@ public static class LabelsUpdatePolicy
 public sealed class UpdatePromptSession
 {
     SemanticVersion? deferred;
-    public void Defer(SemanticVersion version) { if (deferred is not { } known || version.CompareTo(known) > 0) deferred = version; }
+    public void Defer(SemanticVersion version) { if (TryShow(version)) deferred = version; }
     public bool TryShow(SemanticVersion version) => deferred is not { } known || version.CompareTo(known) > 0;
 }
 
