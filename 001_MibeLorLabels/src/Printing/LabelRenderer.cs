@@ -26,9 +26,9 @@ public static class LabelRenderer {
         // 203 dpi.
         int quiet = Math.Max(2, (int)Math.Ceiling(0.25 * dpi / 25.4));
         if (moduleDots < quiet) throw new InvalidDataException($"{item.Product}: la etiqueta es demasiado estrecha para este código. Aumenta el ancho o reduce los márgenes.");
-        // Below 88.3 units of height the stacked layout shrinks to compact sizes with the unit
-        // merged into the name line.
-        bool white = format.TextOnWhite, compact = !white && h < 88.3;
+        // Below 100.3 units of height the full layout would leave under 12 units for the price, so
+        // the stacked layout shrinks to compact sizes with the unit merged into the name line.
+        bool white = format.TextOnWhite, compact = !white && h < 100.3;
         double barHeight = white ? (format.WidthMm - 2 * format.MarginMm) * 96 / 25.4 - 14 : compact ? 20 : Math.Max(30.3, h * .30);
         int textWidth = white ? 16 : compact ? 13 : 42, codeWidth = compact ? 10 : 14;
         // In white mode the price fills the white strip beyond the yellow width, minus margins and

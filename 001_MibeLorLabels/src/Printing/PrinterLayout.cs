@@ -46,8 +46,8 @@ public sealed record PrinterPreparation(
             // the used geometry counts as clipped.
             bool clippedByDriver = ReportedGeometry is not null && ReportedGeometry != Geometry;
             string margin = clippedByDriver ? " El área informada por Windows excede el papel: se usa solo la intersección, sin ampliar el área imprimible." : "";
-            // Only Portrait is named; Landscape and any other value print as "no informada".
-            string driver = FromDriver ? $" Papel y márgenes leídos de Windows. Orientación de Windows: {(EffectiveOrientation == System.Printing.PageOrientation.Portrait ? "vertical" : "no informada")}. El giro y las franjas pertenecen al diseño." : "";
+            // Portrait and Landscape are named; any other value prints as "no informada".
+            string driver = FromDriver ? $" Papel y márgenes leídos de Windows. Orientación de Windows: {EffectiveOrientation switch { System.Printing.PageOrientation.Portrait => "vertical", System.Printing.PageOrientation.Landscape => "horizontal", _ => "no informada" }}. El giro y las franjas pertenecen al diseño." : "";
             return text + margin + driver;
         }
     }
