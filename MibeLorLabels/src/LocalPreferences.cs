@@ -18,7 +18,7 @@ public sealed class LocalPreferences
             // Null values from JSON bypass the property defaults, so a missing or null Formats,
             // blank keys or null formats are rejected here.
             if(string.IsNullOrWhiteSpace(value.Endpoint) || value.Formats is null || value.Formats.Count>100 || value.Formats.Any(x=>string.IsNullOrWhiteSpace(x.Key) || x.Value is null)) throw new InvalidDataException("La configuración local no es válida.");
-            value.Endpoint=ApiEndpoint.Canonical(value.Endpoint); foreach(var value2 in value.Formats.Values)value2.Validate();return value;
+            value.Endpoint=ApiEndpoint.Canonical(value.Endpoint); foreach(var format in value.Formats.Values)format.Validate();return value;
         }
         catch(JsonException ex){throw new InvalidDataException("La configuración local no se pudo leer.",ex);}
     }

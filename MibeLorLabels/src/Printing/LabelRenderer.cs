@@ -24,16 +24,16 @@ public static class LabelRenderer {
         int moduleDots = (int)Math.Floor(w * dpi / 96 / modules.Length);
         // A module must be at least a quarter millimetre and never under 2 dots, e.g. 3 dots at
         // 203 dpi.
-        int quiet = Math.Max(2, (int)Math.Ceiling(0.25 * dpi / 25.4));
-        if (moduleDots < quiet) throw new InvalidDataException($"{item.Product}: la etiqueta es demasiado estrecha para este código. Aumenta el ancho o reduce los márgenes.");
+        int minimumDots = Math.Max(2, (int)Math.Ceiling(0.25 * dpi / 25.4));
+        if (moduleDots < minimumDots) throw new InvalidDataException($"{item.Product}: la etiqueta es demasiado estrecha para este código. Aumenta el ancho o reduce los márgenes.");
         // Below 100.3 units of height the full layout would leave under 12 units for the price, so
         // the stacked layout shrinks to compact sizes with the unit merged into the name line.
         bool white = format.TextOnWhite, compact = !white && h < 100.3;
         double barHeight = white ? (format.WidthMm - 2 * format.MarginMm) * 96 / 25.4 - 14 : compact ? 20 : Math.Max(30.3, h * .30);
-        int textWidth = white ? 16 : compact ? 13 : 42, codeWidth = compact ? 10 : 14;
+        int textHeight = white ? 16 : compact ? 13 : 42, codeHeight = compact ? 10 : 14;
         // In white mode the price fills the white strip beyond the yellow width, minus margins and
         // the name line.
-        double priceHeight = white ? (format.PaperWidthMm!.Value - format.WidthMm) * 96 / 25.4 - 2 * m - textWidth : h - barHeight - textWidth - codeWidth - 2;
+        double priceHeight = white ? (format.PaperWidthMm!.Value - format.WidthMm) * 96 / 25.4 - 2 * m - textHeight : h - barHeight - textHeight - codeHeight - 2;
         if (priceHeight < 12) throw new InvalidDataException("La etiqueta es demasiado baja para mostrar nombre, precio y código legibles.");
         var group = new DrawingGroup();
         using (var c = group.Open()) {
@@ -43,14 +43,14 @@ public static class LabelRenderer {
             if (format.Rotate) c.PushTransform(new MatrixTransform(0, 1, -1, 0, design.Height, 0));
             DrawText(c, white || compact ? item.Unit + " · " + item.Product : item.Product, m, m, w, white ? 16 : compact ? 12 : 26, white ? 11 : compact ? 8 : 13, compact ? 8 : 9, FontWeights.SemiBold, false);
             if (!white && !compact) DrawText(c, item.Unit, m, m + 27, w, 14, 11, 8, FontWeights.Normal, false);
-            DrawText(c, item.PriceText, m, m + textWidth, w, priceHeight, compact ? Math.Min(24, priceHeight / 1.4) : Math.Min(30, priceHeight), compact ? 9 : 12, FontWeights.Bold, true);
+            DrawText(c, item.PriceText, m, m + textHeight, w, priceHeight, compact ? Math.Min(24, priceHeight / 1.4) : Math.Min(30, priceHeight), compact ? 9 : 12, FontWeights.Bold, true);
             double moduleWidth = moduleDots * 96d / dpi;
             // The centring offset is floored to whole dots so bar edges stay on the printer grid.
             double left = m + Math.Floor((w - modules.Length * moduleWidth) / 2 * dpi / 96) * 96 / dpi;
-            double y = m + h - barHeight - codeWidth;
+            double y = m + h - barHeight - codeHeight;
             for (int i = 0; i < modules.Length; i++)
                 if (modules[i]) c.DrawRectangle(Brushes.Black, null, new Rect(left + i * moduleWidth, y, moduleWidth, barHeight));
-            DrawText(c, item.Barcode, m, m + h - codeWidth + 1, w, codeWidth - 1, compact ? 6.5 : 10, compact ? 6 : 7, FontWeights.Normal, true);
+            DrawText(c, item.Barcode, m, m + h - codeHeight + 1, w, codeHeight - 1, compact ? 6.5 : 10, compact ? 6 : 7, FontWeights.Normal, true);
             if (format.Rotate) c.Pop();
         }
         return group;

@@ -24,7 +24,7 @@ public static class PrinterProfiles {
     /// A saved format for this printer wins over the built-in roll profile.
     /// </summary>
     public static LabelFormat? Initial(LabelPrinterInfo printer, IReadOnlyDictionary<string, LabelFormat> saved) =>
-        saved.TryGetValue(printer.Name, out var saved_) ? saved_ :
+        saved.TryGetValue(printer.Name, out var format) ? format :
         UsesWhiteYellowStock(printer) ? WhiteYellowStock : null;
     /// <summary>
     /// 20 mm yellow label on 37 mm paper, 67.25 mm high, 2 mm margin, rotated, text on white.

@@ -189,7 +189,7 @@ public static class WindowsLabelPrinter
         double? driverHeight = Millimetres(baseline.PageMediaSize?.Height);
         // A null format means the size was not set by the user. It is taken from the driver's
         // media, and the margin is then widened to the non-printable border.
-        var notifyWindowsTray = format is null;
+        var fromConfiguredMedia = format is null;
         format ??= FormatFromConfiguredMedia(driverWidth, driverHeight);
         format.Validate();
         // In driver mode no size or orientation is forced. The baseline is validated as is, so the
@@ -201,7 +201,7 @@ public static class WindowsLabelPrinter
         // The converter is created lazily inside ResolveOrientation. On success it is handed to
         // PreparedLabel, which disposes it. On any failure the catch below disposes it before
         // rethrowing.
-        PrintTicketConverter? dmPublic = null;
+        PrintTicketConverter? converter = null;
         try
         {
             var orientation = Read("VALIDAR ORIENTACIÓN", format, () =>
@@ -209,8 +209,8 @@ public static class WindowsLabelPrinter
                 {
                     // Create the converter only when the ticket leaves the
                     // orientation undefined.
-                    dmPublic ??= new PrintTicketConverter(queue.FullName, 1);
-                    return dmPublic.ConvertPrintTicketToDevMode(
+                    converter ??= new PrintTicketConverter(queue.FullName, 1);
+                    return converter.ConvertPrintTicketToDevMode(
                         validated, baselineSelection.baseType, PrintTicketScope.JobScope);
                 }));
             ValidateTicket(
@@ -234,7 +234,7 @@ public static class WindowsLabelPrinter
             var activeGeometry = EffectiveGeometry(geometry);
             if (fromDriver)
                 format = FormatFromDriver(driverWidth, driverHeight, layout, activeGeometry);
-            else if (notifyWindowsTray)
+            else if (fromConfiguredMedia)
             {
                 // The largest non-printable border on any edge, in Windows units of 1/96 inch. For
                 // example, a 10-unit border gives 10 × 25.4 / 96 = 2.6458 mm, rounded up to
@@ -259,11 +259,11 @@ public static class WindowsLabelPrinter
                 format, activeGeometry, driverWidth, driverHeight, geometry, fromDriver,
                 orientation),
                 ticket,
-                dmPublic);
+                converter);
         }
         catch
         {
-            dmPublic?.Dispose();
+            converter?.Dispose();
             throw;
         }
     }
@@ -297,8 +297,8 @@ public static class WindowsLabelPrinter
         layout?.Validate();
         var format = FormatFromConfiguredMedia(widthMm, heightMm);
         geometry = EffectiveGeometry(geometry);
-        // Uses the same rule as the tray path in Prepare: the margin covers the widest unprintable
-        // edge, rounded up to 0.01 mm, with a minimum of 2 mm.
+        // Uses the same rule as the configured-media path in Prepare: the margin covers the widest
+        // unprintable edge, rounded up to 0.01 mm, with a minimum of 2 mm.
         var required = Enumerable.Max(new[]
         {
             geometry.Left,
