@@ -92,7 +92,7 @@ public partial class MainWindow : Window {
   async Task PollUpdatesAsync()
   {
     string? rawVersion = typeof(MainWindow).Assembly
-      .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion;
+      .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
     // Without a parseable informational version there is nothing to compare against, so no polling
     // happens at all.
     if (updateChecker is null || !SemanticVersion.TryParse(rawVersion, out SemanticVersion current))
@@ -165,7 +165,7 @@ public partial class MainWindow : Window {
       displayedUpdate = null;
       UpdateBanner.Visibility = Visibility.Collapsed;
     }
-    catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
+    catch (Exception ex) when (ex is Win32Exception or InvalidOperationException)
     {
       UpdateMessage.Text = "No se pudo abrir el navegador. Intenta Descargar otra vez o elige Ahora no.";
     }

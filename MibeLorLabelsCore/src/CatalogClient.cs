@@ -71,7 +71,7 @@ public sealed class CatalogClient : IDisposable {
             using var response = await SendAsync(
                 HttpMethod.Get, "api/catalogue-operations/units?includeNonSellableBarcoded=true",
                 null, authorized:true, ct);
-            var wire = (await Read<WireUnit[]>(response, ct));
+            var wire = await Read<WireUnit[]>(response, ct);
             // Rejects the whole response rather than skipping bad rows, bounding units to 100,000,
             // barcodes per unit to 100, barcode length to 100 and version length to 200.
             if (wire.Length > 100_000 || wire.Any(x => x is null || x.Barcodes is null ||

@@ -16,7 +16,7 @@ public sealed class LabelPaginator(LabelBatch batch, LabelFormat format, int dpi
     /// Only the label's own size is accepted; a driver setting another size throws rather than
     /// scaling the label.
     /// </summary>
-    public override System.Windows.Size PageSize { get => format.PageSize; set { if (value != format.PageSize) throw new InvalidDataException("El controlador cambió el tamaño de etiqueta."); } }
+    public override Size PageSize { get => format.PageSize; set { if (value != format.PageSize) throw new InvalidDataException("El controlador cambió el tamaño de etiqueta."); } }
     public override IDocumentPaginatorSource? Source => null;
     public override DocumentPage GetPage(int pageNumber) {
         // Out-of-range page numbers return the missing page instead of throwing.

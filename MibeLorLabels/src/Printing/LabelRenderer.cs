@@ -60,14 +60,14 @@ public static class LabelRenderer {
     /// throws, other text is trimmed with an ellipsis.
     /// </summary>
     private static void DrawText(DrawingContext dc, string text, double x, double y, double width, double height, double initialSize, double minimum, FontWeight weight, bool centered) {
-        FormattedText? ft = null;
+        FormattedText ft;
         var size = Math.Max(initialSize, minimum);
         do {
             ft = new FormattedText(text, CultureInfo.GetCultureInfo("es-DO"), FlowDirection.LeftToRight, new Typeface(new FontFamily("Segoe UI"), FontStyles.Normal, weight, FontStretches.Normal), size, Brushes.Black, 1);
             if (ft.Width <= width && ft.Height <= height) break;
             size -= .5;
         } while (size >= minimum);
-        if (ft!.Width > width || ft.Height > height) {
+        if (ft.Width > width || ft.Height > height) {
             if (centered) throw new InvalidDataException("El precio o código no cabe de forma legible. Aumenta el tamaño de etiqueta.");
             ft.MaxTextWidth = width;
             ft.MaxTextHeight = height;

@@ -418,8 +418,8 @@ public static class WindowsLabelPrinter
 
         // A missing width or height counts as a mismatch, so a driver that omits the media size is
         // rejected rather than trusted.
-        var exactWidth = width is { } exact
-            && Math.Abs(exact - format.PageSize.Width) <= 1;
+        var exactWidth = width is { } reportedWidth
+            && Math.Abs(reportedWidth - format.PageSize.Width) <= 1;
         var exactHeight = height is { } reportedHeight
             && Math.Abs(reportedHeight - format.PageSize.Height) <= 1;
         if (!exactWidth || !exactHeight)
